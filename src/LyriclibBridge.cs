@@ -35,7 +35,7 @@ namespace Melderel.LyricDisplay
                 return;
             }
 
-            if (Chainloader.PluginInfos.TryGetValue(LibraryGuid, out PluginInfo info))
+            if (Chainloader.PluginInfos.TryGetValue(LibraryGuid, out BepInEx.PluginInfo info))
             {
                 _resolved = true;
                 log.LogInfo("[FLAC] playback is provided by Lyriclib " + info.Metadata.Version?.ToString()
