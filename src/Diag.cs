@@ -84,15 +84,19 @@ namespace Melderel.LyricDisplay
 
         /// <summary>
         /// A new key is recorded and always written. A repeated key is skipped unless Verbose is
-        /// set and at least 30 unscaled seconds have passed since the key was first recorded; the
-        /// time is not refreshed on a heartbeat write, so once 30 seconds pass every later call
-        /// repeats.
+        /// set and at least 30 unscaled seconds have passed since the key was last written; a
+        /// heartbeat write restarts that time, so the line repeats once every 30 seconds.
         /// </summary>
         private static bool ShouldSkip(int channel, string key)
         {
             if (string.Equals(key, LastKeys[channel], StringComparison.Ordinal))
             {
-                return !Verbose || Time.unscaledTime - LastTimes[channel] < VerboseHeartbeatSeconds;
+                if (!Verbose || Time.unscaledTime - LastTimes[channel] < VerboseHeartbeatSeconds)
+                {
+                    return true;
+                }
+                LastTimes[channel] = Time.unscaledTime;
+                return false;
             }
 
             LastKeys[channel] = key;

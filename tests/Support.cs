@@ -1,5 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
 using Xunit;
 
 // The engine, the loader and the plug-in keep static state, so the tests run one at a time.
@@ -43,5 +48,64 @@ namespace LyricDisplay.Tests
             {
             }
         }
+    }
+
+    /// <summary>
+    /// A game folder laid out as the example's build lays it out, with the files a test adds; Run starts
+    /// the example on it, as a user does, feeds it host actions and returns what it printed.
+    /// </summary>
+    internal sealed class GameFolder : IDisposable
+    {
+        private static readonly string ExampleFolder = typeof(GameFolder).Assembly
+            .GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "ExampleFolder").Value;
+        private readonly TempFolder _folder = new TempFolder();
+
+        public GameFolder(params string[] removedMods)
+        {
+            string source = Path.Combine(ExampleFolder, "BepInEx");
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            {
+                _folder.WriteBytes(Path.Combine("BepInEx", Path.GetRelativePath(source, file)), File.ReadAllBytes(file));
+            }
+            foreach (string mod in removedMods)
+            {
+                Directory.Delete(Path.Combine(Root, "BepInEx", "plugins", mod), true);
+            }
+        }
+
+        public string Root => _folder.Root;
+
+        public string Write(string relativePath, string text) => _folder.Write(relativePath, text);
+
+        public string WriteBytes(string relativePath, byte[] bytes) => _folder.WriteBytes(relativePath, bytes);
+
+        public void Lyric(string song, string text) => Write("BepInEx/plugins/LyricDisplay/Lyrics/" + song + ".lrc", text);
+
+        public void Config(string text) => Write("BepInEx/config/LyricDisplay.cfg", text);
+
+        public string Run(params string[] actions)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+            start.ArgumentList.Add(Path.Combine(ExampleFolder, "example.dll"));
+            start.ArgumentList.Add(Root);
+            using Process process = Process.Start(start);
+            process.StandardInput.Write(string.Join("\n", actions) + "\n");
+            process.StandardInput.Close();
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
+        }
+
+        /// <summary>
+        /// What each `wait` printed of the screen and the boomboxes, one string a wait.
+        /// </summary>
+        public static List<string> Screens(string output)
+        {
+            return Regex.Split(output, @"^-- [\d.]+ s --\n", RegexOptions.Multiline).Skip(1)
+                .Select(block => string.Join("\n", block.Split('\n').TakeWhile(l => l.StartsWith("screen ") || l.StartsWith("boombox "))))
+                .ToList();
+        }
+
+        public void Dispose() => _folder.Dispose();
     }
 }
