@@ -53,6 +53,9 @@ namespace Melderel.LyricDisplay
         // Name-driven indexed lyric library (plus optional External folders).
         private LyricLibrary _library;
 
+        // Folders under the plugins root whose names hold one of these are lyric folders too.
+        private static readonly string[] PluginLyricFolderTokens = { "CustomBoomboxMusic", "Lyrics" };
+
         // Tracks each registered AudioSource / BoomboxItem and the song it is playing.
         private SongTracker _tracker;
 
@@ -261,7 +264,7 @@ namespace Melderel.LyricDisplay
             _nativeLyric.UseSessionGlyphs = _useNativeHudLyrics.Value;
 
             // Also index the lyric folders under the plugins root (for example CustomBoomboxMusic).
-            _library.AddPluginLyricFolders(Paths.PluginPath, new[] { "CustomBoomboxMusic", "Lyrics" });
+            _library.AddPluginLyricFolders(Paths.PluginPath, PluginLyricFolderTokens);
 
             var harmony = new Harmony("LyricDisplay");
 
@@ -452,7 +455,7 @@ namespace Melderel.LyricDisplay
 
                 if (_tracker.ConsumeExternalFoldersChanged())
                 {
-                    _library.SetExternalFolders(_tracker.ExternalFolders);
+                    IndexExternalLyricFolders();
                 }
 
                 _activeSourceIds.Clear();
@@ -980,12 +983,26 @@ namespace Melderel.LyricDisplay
                 Log.LogWarning($"[Reload] the boombox music folders could not be read ({reason}): {ex.Message}");
             }
 
+            // The folders beside the music are read again even when the catalogue kept the same
+            // folders, so .lrc files added next to the songs are found.
+            _tracker.ConsumeExternalFoldersChanged();
+            IndexExternalLyricFolders();
+
             // Timelines are dropped because cached ones may point at files the re-scan removed or
             // renamed; they reload on the next frame.
             _timelineBySource.Clear();
             _timelineVersionBySource.Clear();
             Log.LogInfo($"[Reload] {lyricCount} lyric file(s) and {musicCount} music track(s) indexed ({reason}).");
             return lyricCount;
+        }
+
+        /// <summary>Rebuilds the external lyric index from the folders beside the music, then
+        /// merges the lyric folders under the plugins root back in, since SetExternalFolders
+        /// drops them.</summary>
+        private void IndexExternalLyricFolders()
+        {
+            _library.SetExternalFolders(_tracker.ExternalFolders);
+            _library.AddPluginLyricFolders(Paths.PluginPath, PluginLyricFolderTokens);
         }
 
         /// <summary>Probed every frame; the result is cached per scene and reset when the

@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Text;
 using System.Text.RegularExpressions;
 using Xunit;
 
@@ -83,17 +84,37 @@ namespace LyricDisplay.Tests
 
         public void Config(string text) => Write("BepInEx/config/LyricDisplay.cfg", text);
 
-        public string Run(params string[] actions)
+        public string Run(params string[] actions) => Run(actions, null);
+
+        /// <summary>
+        /// Runs the actions up to the first wait, then makes the change to the folder while the game
+        /// runs, then the rest.
+        /// </summary>
+        public string Run(string[] actions, Action change)
         {
             var start = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             start.ArgumentList.Add(Path.Combine(ExampleFolder, "example.dll"));
             start.ArgumentList.Add(Root);
             using Process process = Process.Start(start);
-            process.StandardInput.Write(string.Join("\n", actions) + "\n");
+            int firstWait = Array.FindIndex(actions, a => a.StartsWith("wait")) + 1;
+            var output = new StringBuilder();
+            process.StandardInput.WriteLine(string.Join("\n", actions.Take(firstWait)));
+            process.StandardInput.Flush();
+            string line;
+            while (change != null && (line = process.StandardOutput.ReadLine()) != null)
+            {
+                output.AppendLine(line);
+                if (line.StartsWith("-- "))
+                {
+                    break;
+                }
+            }
+            change?.Invoke();
+            process.StandardInput.WriteLine(string.Join("\n", actions.Skip(firstWait)));
             process.StandardInput.Close();
-            string output = process.StandardOutput.ReadToEnd();
+            output.Append(process.StandardOutput.ReadToEnd());
             process.WaitForExit();
-            return output;
+            return output.ToString().Replace("\r\n", "\n");
         }
 
         /// <summary>

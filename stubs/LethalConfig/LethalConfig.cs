@@ -3,7 +3,6 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
 using BepInEx.Logging;
 using LethalConfig.ConfigItems;
@@ -20,13 +19,7 @@ namespace LethalConfig
         private static readonly ManualLogSource Log = new ManualLogSource("LethalConfig");
         private static readonly List<(GenericButtonConfigItem Item, Assembly Owner)> Items = new List<(GenericButtonConfigItem, Assembly)>();
 
-        // Files the item under the mod that calls.
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        public static void AddConfigItem(GenericButtonConfigItem configItem)
-        {
-            AddConfigItem(configItem, Assembly.GetCallingAssembly());
-        }
-
+        // Files the item on the page of the mod whose assembly is given.
         public static void AddConfigItem(GenericButtonConfigItem configItem, Assembly assembly)
         {
             Items.Add((configItem, assembly));
