@@ -64,7 +64,7 @@ namespace LyricDisplay.Tests
         public GameFolder(params string[] removedMods)
         {
             string source = Path.Combine(ExampleFolder, "BepInEx");
-            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
+            foreach (string file in Directory.GetFiles(source, "*.dll", SearchOption.AllDirectories))
             {
                 _folder.WriteBytes(Path.Combine("BepInEx", Path.GetRelativePath(source, file)), File.ReadAllBytes(file));
             }

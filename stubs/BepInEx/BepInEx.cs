@@ -32,8 +32,6 @@ namespace BepInEx
         public BepInPlugin Metadata { get; internal set; }
 
         public BaseUnityPlugin Instance { get; internal set; }
-
-        public string Location { get; internal set; }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -101,7 +99,7 @@ namespace BepInEx.Bootstrap
                             continue;
                         }
                         Log.LogInfo($"Loading [{metadata.Name} {metadata.Version}]");
-                        var info = new PluginInfo { Metadata = metadata, Location = file };
+                        var info = new PluginInfo { Metadata = metadata };
                         PluginInfos[metadata.GUID] = info;
                         info.Instance = (BaseUnityPlugin)manager.AddComponent(type);
                     }

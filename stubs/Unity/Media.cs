@@ -8,8 +8,6 @@ namespace UnityEngine
 {
     public static class Time
     {
-        public static float time { get; internal set; }
-
         public static float deltaTime { get; internal set; }
 
         public static float unscaledTime { get; internal set; }
@@ -19,9 +17,9 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
+        public static int width { get; } = 1920;
 
-        public static int height { get; set; } = 1080;
+        public static int height { get; } = 1080;
     }
 
     public sealed class AudioClip : Object

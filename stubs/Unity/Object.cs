@@ -150,11 +150,6 @@ namespace UnityEngine
             return default;
         }
 
-        public T AddComponent<T>() where T : Component
-        {
-            return (T)AddComponent(typeof(T));
-        }
-
         // Awake runs at once, as the engine does for an active object.
         public Component AddComponent(Type componentType)
         {
