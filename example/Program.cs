@@ -71,11 +71,9 @@ internal static class Program
                 BoomboxItem boombox = Boomboxes[idAndSong[0]];
                 boombox.requestedClip = idAndSong[1];
                 boombox.StartMusic(true, false);
-                string clip = boombox.boomboxAudio.clip.name;
-                if (!string.Equals(clip, idAndSong[1], StringComparison.OrdinalIgnoreCase)
-                    && !string.Equals(System.IO.Path.GetFileNameWithoutExtension(clip), idAndSong[1], StringComparison.OrdinalIgnoreCase))
+                if (!BoomboxItem.IsNamed(boombox.boomboxAudio.clip, idAndSong[1]))
                 {
-                    Console.WriteLine($"? boombox {idAndSong[0]} has no clip named {idAndSong[1]}; it plays {clip}");
+                    Console.WriteLine($"? boombox {idAndSong[0]} has no clip named {idAndSong[1]}; it plays {boombox.boomboxAudio.clip.name}");
                 }
                 break;
             case "stop":

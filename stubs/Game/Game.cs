@@ -136,13 +136,19 @@ public class BoomboxItem : MonoBehaviour
         return AudioClip.Create(name, seconds * 44100, 2, 44100, false);
     }
 
+    // A clip answers to its name with or without its extension, in any letter case.
+    public static bool IsNamed(AudioClip clip, string name)
+    {
+        return string.Equals(clip.name, name, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(Path.GetFileNameWithoutExtension(clip.name), name, StringComparison.OrdinalIgnoreCase);
+    }
+
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void StartMusic(bool startMusic, bool pitchDown = false)
     {
         if (startMusic)
         {
-            AudioClip chosen = Array.Find(musicAudios, c => string.Equals(c.name, requestedClip, StringComparison.OrdinalIgnoreCase)
-                || string.Equals(Path.GetFileNameWithoutExtension(c.name), requestedClip, StringComparison.OrdinalIgnoreCase));
+            AudioClip chosen = Array.Find(musicAudios, c => IsNamed(c, requestedClip));
             boomboxAudio.clip = chosen ?? musicAudios[_musicRandomizer.Next(musicAudios.Length)];
             boomboxAudio.Play();
         }
