@@ -809,6 +809,9 @@ namespace Melderel.LyricDisplay
 
                 if (drew)
                 {
+                    // Hidden for the same reason: a game-HUD text drawn before a switch keeps no
+                    // stale line beside the overlay.
+                    _nativeLyric?.Hide();
                     return;
                 }
 

@@ -146,12 +146,14 @@ namespace LyricDisplay.Tests
             game.Lyric("BoomboxTrack1", Song);
 
             var screens = GameFolder.Screens(game.Run(Actions(PlayOne, "wait 1",
-                "set Display UseNativeHudLyrics false", "wait 1", "set Display UseUiLyrics true", "wait 1")));
+                "set Display UseNativeHudLyrics false", "set Display UseUiLyrics true", "wait 1", "set Display UseUiLyrics false", "wait 1")));
 
             Assert.StartsWith("screen HUDCanvas/Lyrics", Lyrics(screens[0]));
-            Assert.Null(Lyrics(screens[1]));
-            Assert.StartsWith("screen TORLEMEX_LyricDisplay_TMP/Lyrics [22 Center]", Lyrics(screens[2]));
-            Assert.Contains("Second line", Lyrics(screens[2]));
+            // After the switch only the overlay shows lyrics, at the current line.
+            Assert.Single(screens[1].Split('\n'), l => l.Contains("/Lyrics ["));
+            Assert.StartsWith("screen TORLEMEX_LyricDisplay_TMP/Lyrics [22 Center]", Lyrics(screens[1]));
+            Assert.Contains("Second line", Lyrics(screens[1]));
+            Assert.Null(Lyrics(screens[2]));
         }
 
         [Fact]
