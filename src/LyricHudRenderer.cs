@@ -211,7 +211,7 @@ namespace Melderel.LyricDisplay
         {
             float centerY = Screen.height * (1f - verticalOffset);
             // Unlike the single track cache, this check does not include font size or alignment.
-            // Those changes rely on ResetResolvedFont or a rebuild to reset _multiCacheCount.
+            // Those changes rely on ResetResolvedFont or EnsureStyles to reset _multiCacheCount.
             if (MultiLayoutChanged(tracks, showHeader))
             {
                 ComputeMultiLayout(tracks, showHeader);
@@ -624,6 +624,8 @@ namespace Melderel.LyricDisplay
 
             EnsureFont();
             _currentAlign = align;
+            // The multi-track layout was measured with the old styles.
+            _multiCacheCount = -1;
 
             TextAnchor anchor = align == LyricAlign.Right
                 ? TextAnchor.MiddleRight

@@ -122,6 +122,11 @@ namespace Melderel.LyricDisplay
                         }
                     }
                     if (!matches) continue;
+                    // A backup copy of a lyric folder is skipped as ScanFolderInto skips backup
+                    // sub-folders, so its old files cannot shadow the current ones.
+                    if (leaf.IndexOf("backup", StringComparison.OrdinalIgnoreCase) >= 0
+                        || leaf.IndexOf("bak", StringComparison.OrdinalIgnoreCase) >= 0
+                        || leaf.IndexOf("old", StringComparison.OrdinalIgnoreCase) >= 0) continue;
                     string full;
                     try { full = Path.GetFullPath(dir); }
                     catch (Exception) { full = dir; }

@@ -283,7 +283,7 @@ namespace Melderel.LyricDisplay
         {
             // If UTF-8 reading throws, the file is retried with the platform default encoding; if
             // that also fails, the file parses as empty.
-            try { return File.ReadAllText(path, Encoding.UTF8); } catch (Exception) { }
+            try { return File.ReadAllText(path, new UTF8Encoding(false, true)); } catch (Exception) { }
             try { return File.ReadAllText(path, Encoding.Default); } catch (Exception) { return string.Empty; }
         }
     }

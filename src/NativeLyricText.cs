@@ -268,6 +268,8 @@ namespace Melderel.LyricDisplay
             if (_text.font != _fontAsset)
             {
                 _text.font = _fontAsset;
+                // The new font measures differently, so the layout below is rebuilt.
+                _cachedWidth = -1f;
             }
 
             // Everything below only changes when the song, the lyric position, or the displayed

@@ -304,6 +304,11 @@ namespace Melderel.LyricDisplay
                 if (!string.IsNullOrEmpty(missing))
                 {
                     detail = "source font misses glyphs: " + missing;
+                    // The rejected asset, its atlas and its material are destroyed, so each
+                    // rejected family leaves nothing behind.
+                    UnityEngine.Object.Destroy(asset.atlasTexture);
+                    UnityEngine.Object.Destroy(asset.material);
+                    UnityEngine.Object.Destroy(asset);
                     return null;
                 }
 

@@ -225,11 +225,20 @@ namespace Melderel.LyricDisplay
 
         /// <summary>
         /// Builds once while _root exists. Every build resets the caches, so the new text object
-        /// gets text, layout and position pushed again.
+        /// gets text, layout and position pushed again. A built overlay takes the font resolved
+        /// again after UseSessionGlyphs flips, and keeps its old one if that resolve fails.
         /// </summary>
         private bool EnsureReady()
         {
-            if (_root != null) return true;
+            if (_root != null)
+            {
+                if (!_fontResolved && EnsureFont())
+                {
+                    _text.font = _fontAsset;
+                    _layoutDirty = true;
+                }
+                return true;
+            }
 
             // Fresh build: forget cached refs so a partial failure doesn't keep stale handles.
             _root = null;

@@ -152,6 +152,10 @@ namespace Melderel.LyricDisplay
                     string trackNo = null;
                     string year = null;
                     var offset = 0;
+                    // Flag bit 6 marks an extended header before the first frame; its size counts
+                    // its own 4 bytes in version 4 only.
+                    if ((header[5] & 0x40) != 0 && version >= 3)
+                        offset = (int)(version == 4 ? SyncSafeToInt(data, 0) : BigEndianToInt(data, 0) + 4);
                     // A frame header is a 4-byte id, a 4-byte size and 2 flag bytes.
                     while (offset + 10 <= read)
                     {

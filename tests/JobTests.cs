@@ -154,6 +154,17 @@ namespace LyricDisplay.Tests
             Assert.StartsWith("screen TORLEMEX_LyricDisplay_TMP/Lyrics [22 Center]", Lyrics(screens[1]));
             Assert.Contains("Second line", Lyrics(screens[1]));
             Assert.Null(Lyrics(screens[2]));
+
+            // In a scene without the HUD the game-HUD text fails, so the overlay keeps drawing
+            // after the switch, with the font resolved again for the new setting.
+            using var noHud = new GameFolder();
+            noHud.Lyric("BoomboxTrack1", Song);
+            noHud.Config("[Display]\nUseUiLyrics = true\nUseNativeHudLyrics = false\n");
+            string output = noHud.Run("scene Other", "boombox 1 0 0 3", "play 1 BoomboxTrack1", "wait 1",
+                "set Display UseNativeHudLyrics true", "wait 1");
+            string afterSwitch = output.Substring(output.IndexOf("-- 1.00 s --"));
+            Assert.Contains("[HUD][TMP] lyric font = ", afterSwitch);
+            Assert.StartsWith("screen TORLEMEX_LyricDisplay_TMP/Lyrics", Lyrics(GameFolder.Screens(output)[1]));
         }
 
         [Fact]

@@ -81,7 +81,7 @@ namespace LyricDisplay.Tests
         }
 
         [Fact]
-        public void PluginLyricFoldersMatchTheTokensAndTheSingularLyric()
+        public void PluginLyricFoldersMatchTheTokensAndTheSingularLyricButNotBackupCopies()
         {
             using var folder = new TempFolder();
             folder.Write("plugins/MyLyricsPack/a.lrc", "[00:00.00]a");
@@ -89,6 +89,7 @@ namespace LyricDisplay.Tests
             folder.Write("plugins/Other/c.lrc", "[00:00.00]c");
             folder.Write("plugins/Someone-Songs/CustomBoomboxMusic/d.lrc", "[00:00.00]d");
             folder.Write("plugins/LyricDisplay/Lyrics/e.lrc", "[00:00.00]e");
+            folder.Write("plugins/Someone-Songs/LyricsBackup/f.lrc", "[00:00.00]f");
             var library = new LyricLibrary(Path.Combine(folder.Root, "plugins/LyricDisplay/Lyrics"));
 
             library.AddPluginLyricFolders(Path.Combine(folder.Root, "plugins"), "CustomBoomboxMusic", "Lyrics");
