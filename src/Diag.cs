@@ -41,7 +41,7 @@ namespace Melderel.LyricDisplay
                 return;
             }
 
-            BepInEx.Logging.ManualLogSource log = LyricDisplayPlugin.Log;
+            ManualLogSource log = LyricDisplayPlugin.Log;
             if (log == null)
             {
                 return;
@@ -66,7 +66,7 @@ namespace Melderel.LyricDisplay
                 return;
             }
 
-            BepInEx.Logging.ManualLogSource log = LyricDisplayPlugin.Log;
+            ManualLogSource log = LyricDisplayPlugin.Log;
             if (log == null)
             {
                 return;

@@ -1,6 +1,7 @@
 using System;
 using System.Reflection;
 using BepInEx.Bootstrap;
+using BepInEx.Logging;
 using UnityEngine;
 
 namespace Melderel.LyricDisplay
@@ -23,7 +24,7 @@ namespace Melderel.LyricDisplay
         /// Called repeatedly until resolved. If LethalConfig is absent, it waits 20 realtime
         /// seconds from the first poll before giving up, to allow for late plugin loading.
         /// </summary>
-        internal static void Poll(BepInEx.Logging.ManualLogSource log)
+        internal static void Poll(ManualLogSource log)
         {
             if (_resolved)
             {

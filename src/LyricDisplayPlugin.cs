@@ -1,5 +1,6 @@
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -13,7 +14,7 @@ namespace Melderel.LyricDisplay
     [BepInPlugin("LyricDisplay", "LyricDisplay", "1.0.4")]
     public sealed class LyricDisplayPlugin : BaseUnityPlugin
     {
-        internal static BepInEx.Logging.ManualLogSource Log;
+        internal static ManualLogSource Log;
         internal static LyricDisplayPlugin Instance;
 
         private ConfigEntry<bool> _enabled;
@@ -290,7 +291,7 @@ namespace Melderel.LyricDisplay
             if (updateMethod != null)
             {
                 harmony.Patch(updateMethod,
-                    postfix: new HarmonyMethod(typeof(Melderel.LyricDisplay.BoomboxBatteryFix), nameof(Melderel.LyricDisplay.BoomboxBatteryFix.UpdatePostfix)));
+                    postfix: new HarmonyMethod(typeof(BoomboxBatteryFix), nameof(BoomboxBatteryFix.UpdatePostfix)));
                 Log.LogInfo("Hooked BoomboxItem.Update for low-battery pitch recovery fix");
             }
             else

@@ -1,4 +1,3 @@
-using BepInEx;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -888,7 +887,7 @@ namespace Melderel.LyricDisplay
             return false;
         }
 
-        private UnityEngine.Font LoadBundledFont(out string detail)
+        private Font LoadBundledFont(out string detail)
         {
             detail = "no Fonts folder";
             if (string.IsNullOrEmpty(_fontsFolder) || !Directory.Exists(_fontsFolder))

@@ -1,4 +1,3 @@
-using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using System;
