@@ -152,7 +152,7 @@ namespace Melderel.LyricDisplay
             if (_text == null) return;
             _cachedFontSize = fontSize;
             _cachedAlign = align;
-            _text.fontSize = (float)fontSize;
+            _text.fontSize = fontSize;
             _text.alignment = align switch
             {
                 LyricAlign.Right => TextAlignmentOptions.Right,

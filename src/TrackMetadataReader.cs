@@ -165,7 +165,7 @@ namespace Melderel.LyricDisplay
                         var id = Encoding.ASCII.GetString(data, offset, 4);
                         // Only version 4 uses syncsafe frame sizes. Any other version is read as
                         // plain 32-bit big-endian.
-                        var frameSize = version == 4L
+                        var frameSize = version == 4
                             ? SyncSafeToInt(data, offset + 4)
                             : BigEndianToInt(data, offset + 4);
                         offset += 10;
