@@ -11,7 +11,7 @@ using UnityEngine.SceneManagement;
 
 namespace Melderel.LyricDisplay
 {
-    [BepInPlugin("LyricDisplay", "LyricDisplay", "1.0.4")]
+    [BepInPlugin(PluginInfo.PLUGIN_GUID, PluginInfo.PLUGIN_NAME, PluginInfo.PLUGIN_VERSION)]
     public sealed class LyricDisplayPlugin : BaseUnityPlugin
     {
         internal static ManualLogSource Log;
@@ -267,7 +267,7 @@ namespace Melderel.LyricDisplay
             // Also index the lyric folders under the plugins root (for example CustomBoomboxMusic).
             _library.AddPluginLyricFolders(Paths.PluginPath, PluginLyricFolderTokens);
 
-            var harmony = new Harmony("LyricDisplay");
+            var harmony = new Harmony(PluginInfo.PLUGIN_GUID);
 
             // Hook BoomboxItem.StartMusic so we know exactly which AudioSource just started playing a song.
             var boomboxType = AccessTools.TypeByName("BoomboxItem");
@@ -317,7 +317,7 @@ namespace Melderel.LyricDisplay
                 Log.LogWarning("HUDManager.Start not found - the native HUD lyric text is attached lazily instead");
             }
 
-            Log.LogInfo($"LyricDisplay v1.0.4 loaded; {_library.Count} lyric file(s) indexed from {_library.Folder} (plus {_library.ExternalCount} from CustomBoomboxMusic / lyric folders under the plugins root)");
+            Log.LogInfo($"LyricDisplay v{PluginInfo.PLUGIN_VERSION} loaded; {_library.Count} lyric file(s) indexed from {_library.Folder} (plus {_library.ExternalCount} from CustomBoomboxMusic / lyric folders under the plugins root)");
             // Zero here only covers the load-time scan; the preload or a later reload can still
             // find files.
             if (_library.Count + _library.ExternalCount == 0)
@@ -427,7 +427,7 @@ namespace Melderel.LyricDisplay
                 // goes away.
                 _activeTracks = EmptyTracks;
                 _idlePollCountdown = 0;
-                Diag.State(1, skipReason);
+                Diag.State(Diag.HudSkip, skipReason);
             }
             else
             {
@@ -490,12 +490,12 @@ namespace Melderel.LyricDisplay
                         _timelineVersionBySource[sourceId] = active.Version;
                         if (timeline != null)
                         {
-                            Diag.Message(2, "loaded:" + active.SongName,
+                            Diag.Message(Diag.Library, "loaded:" + active.SongName,
                                 $"Lyrics loaded for '{active.SongName}' ({timeline.Count} lines; external index {_library.ExternalCount})");
                         }
                         else if (!string.IsNullOrEmpty(active.SongName) || !string.IsNullOrEmpty(active.FileBaseName))
                         {
-                            Diag.Message(2, "missing:" + (active.SongName ?? active.FileBaseName),
+                            Diag.Message(Diag.Library, "missing:" + (active.SongName ?? active.FileBaseName),
                                 $"No lyrics found for '{active.SongName}'");
                         }
                     }
@@ -607,7 +607,7 @@ namespace Melderel.LyricDisplay
                     _diagInitialized = true;
                     _diagPlaying = _activeTracks.Count > 0;
                     string current = writeIndex > 0 ? newTracks[0].CurrentText : "null";
-                    Diag.State(0,
+                    Diag.State(Diag.Hud,
                         $"active sources={_activeTracks.Count} song='{(_activeTracks.Count > 0 ? _activeTracks[0].SongName : string.Empty)}' time={(_activeTracks.Count > 0 ? _activeTracks[0].TimeSeconds : 0):0.000}s current='{current}'");
                 }
                 // These reasons are informational only: OnGUI hides the overlay only for reasons
@@ -621,7 +621,7 @@ namespace Melderel.LyricDisplay
                     _cachedSkipReason = "no renderable lyrics for nearby sources";
                 }
 
-                Diag.State(1, _cachedSkipReason);
+                Diag.State(Diag.HudSkip, _cachedSkipReason);
             }
         }
 
