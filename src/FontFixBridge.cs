@@ -80,17 +80,17 @@ namespace Melderel.LyricDisplay
             }
         }
 
-        private static bool TryGetTmpSourceFont(out Font font, out string token)
+        private static bool TryGetTmpSourceFont(out Font font, out string description)
         {
             font = null;
-            token = null;
+            description = null;
 
             string defaultSource;
             Font defaultFont = ReadDefaultTmpSourceFont(out defaultSource);
             if (defaultFont != null)
             {
                 font = defaultFont;
-                token = defaultSource;
+                description = defaultSource;
                 return true;
             }
 
@@ -150,13 +150,13 @@ namespace Melderel.LyricDisplay
             }
 
             font = bestFont;
-            token = bestDescription;
+            description = bestDescription;
             return true;
         }
 
-        private static Font ReadDefaultTmpSourceFont(out string token)
+        private static Font ReadDefaultTmpSourceFont(out string description)
         {
-            token = null;
+            description = null;
 
             Type settingsType = FindType("TMPro.TMP_Settings");
             if (settingsType == null)
@@ -186,14 +186,14 @@ namespace Melderel.LyricDisplay
                 return null;
             }
 
-            token = Describe(asset == null ? null : asset.name, font.name);
+            description = Describe(asset == null ? null : asset.name, font.name);
             return font;
         }
 
-        private static bool TryGetLoadedCjkFont(out Font font, out string token)
+        private static bool TryGetLoadedCjkFont(out Font font, out string description)
         {
             font = null;
-            token = null;
+            description = null;
 
             UnityEngine.Object[] loadedFonts;
             try
@@ -234,7 +234,7 @@ namespace Melderel.LyricDisplay
             }
 
             font = bestFont;
-            token = Describe(null, bestFont.name);
+            description = Describe(null, bestFont.name);
             return true;
         }
 

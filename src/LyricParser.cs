@@ -107,9 +107,9 @@ namespace Melderel.LyricDisplay
                     continue;
                 }
 
-                string text2 = line.Substring(textStart).Trim();
-                string displayText = RestoreDisplayText(text2);
-                IReadOnlyList<LyricWord> words = ParseWords(text2);
+                string lyricText = line.Substring(textStart).Trim();
+                string displayText = RestoreDisplayText(lyricText);
+                IReadOnlyList<LyricWord> words = ParseWords(lyricText);
                 foreach (double ts in timestamps)
                 {
                     // Example: a row tagged [00:10.00][00:40.00] becomes two lines sharing one

@@ -31,7 +31,7 @@ namespace Melderel.LyricDisplay
         private bool _useSessionGlyphs = true;
 
         /// <summary>
-        /// See <see cref="FluidLyricText.UseSessionGlyphs"/> — <c>true</c> routes the font through
+        /// See <see cref="TmpLyricOverlay.UseSessionGlyphs"/> — <c>true</c> routes the font through
         /// the game font's dynamic atlas, <c>false</c> keeps it a pure embedded-static render.
         /// </summary>
         public bool UseSessionGlyphs
@@ -46,7 +46,7 @@ namespace Melderel.LyricDisplay
                     return;
                 }
                 _useSessionGlyphs = value;
-                // The same target-font source the fluid renderer uses, re-resolved once.
+                // The same target-font source the UI overlay uses, re-resolved once.
                 _fontResolved = false;
                 _fontAsset = null;
             }
@@ -425,7 +425,7 @@ namespace Melderel.LyricDisplay
             }
             _fontResolved = true;
 
-            // Same target-font source as the fluid renderer.
+            // Same target-font source as the UI overlay.
             TMP_FontAsset hudFont = _counter != null ? _counter.font : null;
             string reason;
             _fontAsset = TmpGlyphSource.Resolve(hudFont, _useSessionGlyphs, out reason);
