@@ -464,7 +464,6 @@ namespace Melderel.LyricDisplay
                 bool anyRenderable = false;
                 // The render list is reused across frames; entries are overwritten in place and
                 // the tail is trimmed below, so no per-frame allocation happens once it has grown.
-                var newTracks = _renderTracks;
                 int writeIndex = 0;
 
                 for (int i = 0; i < _activeTracks.Count; i++)
@@ -520,14 +519,14 @@ namespace Melderel.LyricDisplay
 
                     anyRenderable = true;
                     LyricRenderTrack t;
-                    if (writeIndex < newTracks.Count)
+                    if (writeIndex < _renderTracks.Count)
                     {
-                        t = newTracks[writeIndex];
+                        t = _renderTracks[writeIndex];
                     }
                     else
                     {
                         t = new LyricRenderTrack();
-                        newTracks.Add(t);
+                        _renderTracks.Add(t);
                     }
                     writeIndex++;
 
@@ -574,9 +573,9 @@ namespace Melderel.LyricDisplay
 
                 }
 
-                if (newTracks.Count > writeIndex)
+                if (_renderTracks.Count > writeIndex)
                 {
-                    newTracks.RemoveRange(writeIndex, newTracks.Count - writeIndex);
+                    _renderTracks.RemoveRange(writeIndex, _renderTracks.Count - writeIndex);
                 }
 
                 // Equal counts mean no stale keys, since every active id was added to the
@@ -606,7 +605,7 @@ namespace Melderel.LyricDisplay
                 {
                     _diagInitialized = true;
                     _diagPlaying = _activeTracks.Count > 0;
-                    string current = writeIndex > 0 ? newTracks[0].CurrentText : "null";
+                    string current = writeIndex > 0 ? _renderTracks[0].CurrentText : "null";
                     Diag.State(Diag.Hud,
                         $"active sources={_activeTracks.Count} song='{(_activeTracks.Count > 0 ? _activeTracks[0].SongName : string.Empty)}' time={(_activeTracks.Count > 0 ? _activeTracks[0].TimeSeconds : 0):0.000}s current='{current}'");
                 }

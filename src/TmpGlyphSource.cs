@@ -219,7 +219,6 @@ namespace Melderel.LyricDisplay
             }
 
             TMP_FontAsset best = null;
-            string bestName = null;
             int bestScore = int.MinValue;
             for (int i = 0; i < all.Length; i++)
             {
@@ -234,7 +233,6 @@ namespace Melderel.LyricDisplay
                 if (score > bestScore)
                 {
                     best = candidate;
-                    bestName = candidate.name;
                     bestScore = score;
                 }
             }
@@ -244,7 +242,7 @@ namespace Melderel.LyricDisplay
                 return null;
             }
 
-            detail = "\"" + bestName + "\" (session glyph asset)";
+            detail = "\"" + best.name + "\" (session glyph asset)";
             return best;
         }
 
