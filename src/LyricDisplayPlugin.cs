@@ -77,9 +77,9 @@ namespace Melderel.LyricDisplay
         private int _idlePollCountdown = 0;
         private string _cachedSkipReason = null;
         // Per-frame player position cache so the source scan does not call into reflection per source.
-		private Vector3 _playerPosition = Vector3.zero;
-		private static Camera _mainCamera;
-		private static Transform _mainCameraTransform;
+        private Vector3 _playerPosition = Vector3.zero;
+        private static Camera _mainCamera;
+        private static Transform _mainCameraTransform;
 
         // Pre-parsed config cache: re-read ConfigEntry values when a SettingChanged
         // event fires, and every 2 seconds, instead of on every OnGUI pass.
@@ -1178,4 +1178,5 @@ namespace Melderel.LyricDisplay
                 return Vector3.zero;
             }
         }
-    }}
+    }
+}
