@@ -174,7 +174,7 @@ namespace Melderel.LyricDisplay
                 return null;
             }
 
-            MethodInfo target = typeof(LethalConfigBridge).GetMethod("OnReloadClicked", BindingFlags.NonPublic | BindingFlags.Static);
+            MethodInfo target = typeof(LethalConfigBridge).GetMethod(nameof(OnReloadClicked), BindingFlags.NonPublic | BindingFlags.Static);
             if (target == null)
             {
                 return null;
